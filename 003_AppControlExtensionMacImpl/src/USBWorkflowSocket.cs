@@ -1,0 +1,30 @@
+using AppControl.Extension.Interface;
+
+namespace AppControl.Extension.Mac.Impl
+{
+    public class USBWorkflowSocket : IUSBWorkflowSocket
+    {
+        public bool NotifyServiceStatusStart(int vendorID, int productID, string serial)
+        {
+            // Opens the device just long enough to send the status, then releases it; serial is
+            // not used for the lookup.
+            using (var dev = Norvirex.IO.MacBrUSB.GetUSBDevice((ushort)vendorID, (ushort)productID, null, false, true))
+            {
+                // Returns false when no device matches instead of throwing.
+                return dev != null ? dev.PutWorkflowServiceStatus(Norvirex.IO.MacBrUSB.MacBrUSBWorkflowServiceStatus.Running) : false;
+            }
+        }
+
+        public bool NotifyServiceStatusStop(int vendorID, int productID, string serial)
+        {
+            using (var dev = Norvirex.IO.MacBrUSB.GetUSBDevice((ushort)vendorID, (ushort)productID, null, false, true))
+            {
+                return dev != null ? dev.PutWorkflowServiceStatus(Norvirex.IO.MacBrUSB.MacBrUSBWorkflowServiceStatus.Stopped) : false;
+            }
+        }
+
+        public USBWorkflowSocket()
+        {
+        }
+    }
+}
