@@ -75,7 +75,7 @@ namespace AppControl.Mac.InterService.Impl
 
                     // SocketExceptionかつConnectionRefusedだったらRetry対象
                     // timeoutだった場合はTimeoutExceptionになっている。
-                    if (GetInnerSocketException(ex)?.ErrorCode != 10061)
+                    if (GetInnerSocketException(ex)?.SocketErrorCode != SocketError.ConnectionRefused)
                     {
                         throw ex;
                     }

@@ -1,6 +1,7 @@
 using Foundation;
 using System.Collections.Generic;
 using WorkflowAppControlService.Mac.Plist;
+using WorkflowCommand.Common;
 
 namespace WorkflowAppControlService.Mac.Notification
 {
