@@ -16,7 +16,7 @@ namespace Tests
         /// <summary>
         /// Answers GetWorkflowDetail with the requested id in the name.
         /// </summary>
-        private class DetailPlugin : ServicePlugin
+        internal class DetailPlugin : ServicePlugin
         {
             public override CommandResponse ProcessCommandResponse(CommandRequest request)
             {

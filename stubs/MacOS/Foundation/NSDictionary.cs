@@ -1,5 +1,5 @@
 // Stand-in for Foundation.NSDictionary and NSMutableDictionary of the Apple bindings: keys and
-// values kept in insertion order.
+// values kept in insertion order, read from and written to XML property lists.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -7,26 +7,49 @@ namespace Foundation
 {
     public class NSDictionary : NSObject
     {
-        protected readonly Dictionary<NSObject, NSObject> entries = new Dictionary<NSObject, NSObject>();
+        internal readonly Dictionary<NSObject, NSObject> Entries = new Dictionary<NSObject, NSObject>();
 
         public NSDictionary()
         {
         }
 
-        public NSObject[] Keys => entries.Keys.ToArray();
+        public NSObject[] Keys => Entries.Keys.ToArray();
 
-        public NSObject[] Values => entries.Values.ToArray();
+        public NSObject[] Values => Entries.Values.ToArray();
+
+        public static NSDictionary FromFile(string path)
+        {
+            return PropertyList.Read(path) as NSDictionary;
+        }
 
         public NSObject ObjectForKey(NSObject key)
         {
             NSObject value;
-            return key != null && entries.TryGetValue(key, out value) ? value : null;
+            return key != null && Entries.TryGetValue(key, out value) ? value : null;
         }
 
         public virtual NSObject this[string key]
         {
             get => ObjectForKey(new NSString(key));
-            set => entries[new NSString(key)] = value;
+            set => Entries[new NSString(key)] = value;
+        }
+
+        /// <summary>
+        /// Walks nested dictionaries along the dotted path.
+        /// </summary>
+        public override NSObject ValueForKeyPath(NSString keyPath)
+        {
+            NSObject value = this;
+            foreach (var key in keyPath.ToString().Split('.'))
+            {
+                value = (value as NSDictionary)?[key];
+            }
+            return value;
+        }
+
+        public bool WriteToFile(string path, bool useAuxiliaryFile)
+        {
+            return PropertyList.Write(this, path, useAuxiliaryFile);
         }
     }
 
@@ -34,6 +57,19 @@ namespace Foundation
     {
         public NSMutableDictionary()
         {
+        }
+    }
+
+    public class NSDictionary<TKey, TValue> : NSDictionary where TKey : NSObject where TValue : NSObject
+    {
+        public static NSDictionary<TKey, TValue> FromObjectsAndKeys(NSObject[] objects, NSObject[] keys)
+        {
+            var dictionary = new NSDictionary<TKey, TValue>();
+            for (int i = 0; i < keys.Length; i++)
+            {
+                dictionary.Entries[keys[i]] = objects[i];
+            }
+            return dictionary;
         }
     }
 }
