@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using AppControl;
 using AppControl.Interface;
 using Xunit;
@@ -18,6 +21,14 @@ namespace Tests
         {
             internal readonly List<string> Lines = new List<string>();
 
+            internal bool Has(string line)
+            {
+                lock (Lines)
+                {
+                    return Lines.Contains(line);
+                }
+            }
+
             public void OutputLog(string log, string callerName = "")
             {
                 lock (Lines)
@@ -30,6 +41,33 @@ namespace Tests
         static TestSetUp()
         {
             AppControl.Mac.MacTcpPortDefinition.AddPipeNameWithTcpPort(TestPipeName, 54990);
+        }
+
+        /// <summary>
+        /// Runs an agent's SetUp; its pipe ports may already be in the port table.
+        /// </summary>
+        internal static ListLogger Agent(Action doSetUp)
+        {
+            Environment.SetEnvironmentVariable("HOME", Path.Combine(Path.GetTempPath(), "home-" + Guid.NewGuid().ToString("N")));
+            try
+            {
+                doSetUp();
+            }
+            catch (ArgumentException)
+            {
+            }
+            var logger = new ListLogger();
+            DIContainer.RegisterInstance<ILogger>(logger);
+            return logger;
+        }
+
+        internal static void WaitFor(Func<bool> condition, int timeoutMS = 10000)
+        {
+            for (int waited = 0; !condition() && waited < timeoutMS; waited += 50)
+            {
+                Thread.Sleep(50);
+            }
+            Assert.True(condition());
         }
 
         internal static void DoSetUp()

@@ -94,6 +94,9 @@ namespace AppControl.Mac.InterService.Impl
                     DebugLog($"Server WaitForConnection before");
                     tcpListener.Start();
                     acceptedTcpClient = await tcpListener.AcceptTcpClientAsync();
+                    // One connection per adaptor: a later client is refused (and retries) rather
+                    // than left in the backlog of a listener that will not accept it.
+                    tcpListener.Stop();
                     acceptedTcpClient.ReceiveTimeout = ReadTimeout;
                     acceptedTcpClient.SendTimeout = WriteTimeout;
                     acceptedNetworkStream = acceptedTcpClient.GetStream();
