@@ -40,9 +40,7 @@ namespace WorkflowAppControlService.Plugin
                         commandResult = HandleRequest<Message.ExecuteWorkflowRequest, Message.ExecuteWorkflowResponse>(request);
                         break;
                     case Command.ExecuteButtonWorkflow:
-                        // The response type here is the request type, so the reply is deserialized
-                        // as ExecuteButtonWorkflowRequest.
-                        commandResult = HandleRequest<Message.ExecuteButtonWorkflowRequest, Message.ExecuteButtonWorkflowRequest>(request, ExecuteButtonWorkflowCommandKind);
+                        commandResult = HandleRequest<Message.ExecuteButtonWorkflowRequest, Message.ExecuteButtonWorkflowResponse>(request, ExecuteButtonWorkflowCommandKind);
                         break;
                     case Command.ListWorkflows:
                         // List and button commands send a kind chosen by the subclass, so the

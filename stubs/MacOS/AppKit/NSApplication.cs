@@ -27,7 +27,7 @@ namespace AppKit
 
     public class NSRunningApplication : NSObject
     {
-        public int ProcessIdentifier { get; private set; }
+        public int ProcessIdentifier { get; internal set; }
 
         internal static void Record(string bundleId, int processId)
         {
