@@ -11,8 +11,11 @@ namespace Examples
                 case "usb":
                     UsbExample.Run();
                     break;
+                case "imaging":
+                    ImagingExample.Run(args.Length > 1 ? args[1] : "imaging-example");
+                    break;
                 default:
-                    Console.WriteLine("usage: dotnet run --project examples -- usb");
+                    Console.WriteLine("usage: dotnet run --project examples -- usb | imaging [FOLDER]");
                     break;
             }
         }

@@ -188,7 +188,7 @@ namespace Norvirex.Imaging
                 }
                 else
                 {
-                    compression = new NSNumber(5); // TIFF_PACKBITS
+                    compression = new NSNumber(32773); // TIFF_PACKBITS
                 }
                 imageDestinationOptions.TiffDictionary = new CGImagePropertiesTiff();
                 imageDestinationOptions.TiffDictionary.Dictionary.SetValueForKey(compression, CGImageProperties.TIFFCompression);

@@ -13,6 +13,23 @@ namespace Foundation
         {
         }
 
+        /// <summary>
+        /// Keys and values in pairs; a value that is no NSObject is kept in an NSValueBox.
+        /// </summary>
+        public NSDictionary(object key, object value, params object[] keysAndValues)
+        {
+            var all = new[] { key, value }.Concat(keysAndValues).ToArray();
+            for (int i = 0; i + 1 < all.Length; i += 2)
+            {
+                Entries[all[i] as NSObject ?? new NSString(all[i].ToString())] = all[i + 1] as NSObject ?? new NSValueBox(all[i + 1]);
+            }
+        }
+
+        public void SetValueForKey(NSObject value, NSString key)
+        {
+            Entries[key] = value;
+        }
+
         public NSObject[] Keys => Entries.Keys.ToArray();
 
         public NSObject[] Values => Entries.Values.ToArray();
@@ -51,6 +68,16 @@ namespace Foundation
         {
             return PropertyList.Write(this, path, useAuxiliaryFile);
         }
+    }
+
+    public class NSValueBox : NSObject
+    {
+        internal NSValueBox(object value)
+        {
+            Value = value;
+        }
+
+        internal object Value { get; }
     }
 
     public class NSMutableDictionary : NSDictionary
