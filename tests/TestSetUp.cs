@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using AppControl;
@@ -59,6 +60,40 @@ namespace Tests
             var logger = new ListLogger();
             DIContainer.RegisterInstance<ILogger>(logger);
             return logger;
+        }
+
+        /// <summary>
+        /// dotnet running a program of this repository, built like the tests, with its own HOME.
+        /// </summary>
+        internal static ProcessStartInfo Program(string folder, string dll, string arguments = "")
+        {
+            var path = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../..", folder, "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", dll));
+            var start = new ProcessStartInfo("dotnet", "\"" + path + "\" " + arguments);
+            start.Environment["HOME"] = Path.Combine(Path.GetTempPath(), "home-" + Guid.NewGuid().ToString("N"));
+            return start;
+        }
+
+        /// <summary>
+        /// Once the first start is ready, a second start exits at once and the first keeps running.
+        /// </summary>
+        internal static void AssertSecondInstanceExits(ProcessStartInfo start, Func<Process, bool> ready)
+        {
+            using (var first = Process.Start(start))
+            {
+                try
+                {
+                    WaitFor(() => ready(first));
+                    using (var second = Process.Start(start))
+                    {
+                        Assert.True(second.WaitForExit(10000));
+                    }
+                    Assert.False(first.HasExited);
+                }
+                finally
+                {
+                    first.Kill();
+                }
+            }
         }
 
         internal static void WaitFor(Func<bool> condition, int timeoutMS = 10000)

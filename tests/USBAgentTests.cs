@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using AppControl;
@@ -29,25 +28,8 @@ namespace Tests
         [Fact]
         public void SecondInstanceExitsAndFirstKeepsRunning()
         {
-            var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../006_USBAppControlService/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "USBAppControlService.dll"));
-            var start = new ProcessStartInfo("dotnet", "\"" + dll + "\"");
-            start.Environment["HOME"] = Path.Combine(Path.GetTempPath(), "home-" + Guid.NewGuid().ToString("N"));
-            using (var first = Process.Start(start))
-            {
-                try
-                {
-                    TestSetUp.WaitFor(() => AppKit.NSRunningApplication.GetRunningApplications("com.norvirex.USBAppControlService").Any((a) => a.ProcessIdentifier == first.Id));
-                    using (var second = Process.Start(start))
-                    {
-                        Assert.True(second.WaitForExit(10000));
-                    }
-                    Assert.False(first.HasExited);
-                }
-                finally
-                {
-                    first.Kill();
-                }
-            }
+            TestSetUp.AssertSecondInstanceExits(TestSetUp.Program("006_USBAppControlService", "USBAppControlService.dll"),
+                (first) => AppKit.NSRunningApplication.GetRunningApplications("com.norvirex.USBAppControlService").Any((a) => a.ProcessIdentifier == first.Id));
         }
 
         [Fact]

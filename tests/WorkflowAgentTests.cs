@@ -22,11 +22,6 @@ namespace Tests
 {
     public class WorkflowAgentTests
     {
-        private static string Binary(string folder, string name)
-        {
-            return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../..", folder, "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", name));
-        }
-
         private static CommandResult Send<T>(Command kind, T content)
         {
             var client = new AppControlNamedPipeClient(Definition.DeviceServicePluginNumber, Definition.AppControlPipeName, Definition.AppControlPipeServiceName, 5000);
@@ -57,38 +52,21 @@ namespace Tests
             using (var taken = new TcpListener(IPAddress.Any, Definition.WorkflowServicePort))
             {
                 taken.Start();
-                var start = new ProcessStartInfo("dotnet", "\"" + Binary("008_WorkflowAppControlService", "WorkflowAppControlService.dll") + "\"");
-                start.Environment["HOME"] = Path.Combine(Path.GetTempPath(), "home-" + Guid.NewGuid().ToString("N"));
-                using (var first = Process.Start(start))
+                (byte Status, string Content) reply = default;
+                TestSetUp.AssertSecondInstanceExits(TestSetUp.Program("008_WorkflowAppControlService", "WorkflowAppControlService.dll"), (first) =>
                 {
                     try
                     {
-                        (byte Status, string Content) reply = default;
-                        TestSetUp.WaitFor(() =>
-                        {
-                            try
-                            {
-                                reply = DeviceCommand(Definition.WorkflowServicePort + 1, (Command)0x77, "{}");
-                                return true;
-                            }
-                            catch (SocketException)
-                            {
-                                return false;
-                            }
-                        });
-                        Assert.Equal((byte)WorkflowAppControlStatus.ErrorServiceNotFound, reply.Status);
-                        Assert.Contains("Please confirm protocol spec.", reply.Content);
-                        using (var second = Process.Start(start))
-                        {
-                            Assert.True(second.WaitForExit(10000));
-                        }
-                        Assert.False(first.HasExited);
+                        reply = DeviceCommand(Definition.WorkflowServicePort + 1, (Command)0x77, "{}");
+                        return true;
                     }
-                    finally
+                    catch (SocketException)
                     {
-                        first.Kill();
+                        return false;
                     }
-                }
+                });
+                Assert.Equal((byte)WorkflowAppControlStatus.ErrorServiceNotFound, reply.Status);
+                Assert.Contains("Please confirm protocol spec.", reply.Content);
             }
         }
 
@@ -176,7 +154,9 @@ namespace Tests
         {
             TestSetUp.Agent(WorkflowAppControlService.Mac.SetUp.DoSetUp);
             var workflows = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/WorkflowApp/workflows.json"));
-            var app = Process.Start("dotnet", "\"" + Binary("stubs/WorkflowApp", "WorkflowApp.dll") + "\" \"" + workflows + "\"");
+            var start = TestSetUp.Program("stubs/WorkflowApp", "WorkflowApp.dll", "\"" + workflows + "\"");
+            start.Environment["HOME"] = System.Environment.GetEnvironmentVariable("HOME");
+            var app = Process.Start(start);
             var controller = new NetworkDeviceController(54935);
             try
             {
