@@ -76,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PhoenixPostReturnsStatusPerItem()
+        public async System.Threading.Tasks.Task PhoenixPostReturnsStatusPerItem()
         {
             using (var printer = new PrinterDevice("127.0.1.2", new List<(int, int)>()))
             using (var phoenix = new MIBviaPhoenixForMac())
@@ -85,7 +85,7 @@ namespace Tests
                 var request = new Request { Items = new List<Mib>() };
                 request.Items.Add(new StringMib { Key = BrMibDefinition.PCAppWorkflowInfo, value = "USER=\"pc\"" });
                 request.Items.Add(new StringMib { Key = "1.3.6.1.2.1.1.5.0", value = "name" });
-                var response = phoenix.PostMibAsync("127.0.1.2", request).Result;
+                var response = await phoenix.PostMibAsync("127.0.1.2", request);
                 Assert.Equal(new[] { "0", "1" }, response.Items.Select((i) => i.Status));
                 Assert.Equal("USER=\"pc\"", printer.WorkflowInfo);
             }

@@ -85,7 +85,12 @@ namespace Tests
                     WaitFor(() => ready(first));
                     using (var second = Process.Start(start))
                     {
-                        Assert.True(second.WaitForExit(10000));
+                        var exited = second.WaitForExit(10000);
+                        if (!exited)
+                        {
+                            second.Kill();
+                        }
+                        Assert.True(exited);
                     }
                     Assert.False(first.HasExited);
                 }

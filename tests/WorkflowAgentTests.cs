@@ -52,12 +52,28 @@ namespace Tests
             using (var taken = new TcpListener(IPAddress.Any, Definition.WorkflowServicePort))
             {
                 taken.Start();
+                // The first port after it that a socket can bind (one in TIME_WAIT cannot).
+                var port = Enumerable.Range(Definition.WorkflowServicePort + 1, 100).First((p) =>
+                {
+                    using (var socket = new Socket(SocketType.Stream, ProtocolType.IP))
+                    {
+                        try
+                        {
+                            socket.Bind(new IPEndPoint(IPAddress.Any, p));
+                            return true;
+                        }
+                        catch (SocketException)
+                        {
+                            return false;
+                        }
+                    }
+                });
                 (byte Status, string Content) reply = default;
                 TestSetUp.AssertSecondInstanceExits(TestSetUp.Program("008_WorkflowAppControlService", "WorkflowAppControlService.dll"), (first) =>
                 {
                     try
                     {
-                        reply = DeviceCommand(Definition.WorkflowServicePort + 1, (Command)0x77, "{}");
+                        reply = DeviceCommand(port, (Command)0x77, "{}");
                         return true;
                     }
                     catch (SocketException)

@@ -33,7 +33,7 @@ namespace AppKit
         {
             var record = Path.Combine(NSApplication.RunningFolder, bundleId, processId.ToString());
             Directory.CreateDirectory(Path.GetDirectoryName(record));
-            File.WriteAllText(record, "");
+            File.WriteAllText(record, Process.GetCurrentProcess().StartTime.Ticks.ToString());
             AppDomain.CurrentDomain.ProcessExit += (s, e) => File.Delete(record);
         }
 
@@ -47,17 +47,22 @@ namespace AppKit
             {
                 return new NSRunningApplication[0];
             }
-            return Directory.GetFiles(folder).Select((f) => int.Parse(Path.GetFileName(f))).Where(IsAlive)
-                .Select((pid) => new NSRunningApplication() { ProcessIdentifier = pid }).ToArray();
+            return Directory.GetFiles(folder).Where(IsAlive)
+                .Select((f) => new NSRunningApplication() { ProcessIdentifier = int.Parse(Path.GetFileName(f)) }).ToArray();
         }
 
-        private static bool IsAlive(int processId)
+        /// <summary>
+        /// The recorded process still runs: same id and start time.
+        /// </summary>
+        private static bool IsAlive(string record)
         {
             try
             {
-                return !Process.GetProcessById(processId).HasExited;
+                var process = Process.GetProcessById(int.Parse(Path.GetFileName(record)));
+                // Start times read in two processes may differ by some milliseconds.
+                return !process.HasExited && Math.Abs(process.StartTime.Ticks - long.Parse(File.ReadAllText(record))) < TimeSpan.TicksPerSecond;
             }
-            catch (ArgumentException)
+            catch (Exception)
             {
                 return false;
             }
