@@ -127,9 +127,10 @@ namespace CoreGraphics
         {
             SetMatrix(new CGAffineTransform((double)rect.Width / (double)image.Width, 0, 0, -(double)rect.Height / (double)image.Height, (double)rect.X, (double)(rect.Y + rect.Height)));
             using (var bitmap = image.ToBitmap())
+            using (var skImage = SKImage.FromBitmap(bitmap))
             using (var paint = new SKPaint() { IsAntialias = state.Antialias })
             {
-                canvas.DrawBitmap(bitmap, 0, 0, paint);
+                canvas.DrawImage(skImage, 0, 0, new SKSamplingOptions(SKFilterMode.Linear), paint);
             }
         }
 
@@ -152,7 +153,7 @@ namespace CoreGraphics
             using (var font = new SKFont(state.Typeface, state.FontSize) { Edging = state.Antialias ? SKFontEdging.Antialias : SKFontEdging.Alias })
             using (var paint = Paint())
             {
-                canvas.DrawText(text, 0, 0, font, paint);
+                canvas.DrawText(text, 0, 0, SKTextAlign.Left, font, paint);
             }
         }
 
