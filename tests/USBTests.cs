@@ -68,6 +68,36 @@ namespace Tests
         }
 
         [Fact]
+        public void PrintAndScanServicesCarryBytes()
+        {
+            using (var devices = new DeviceFolder())
+            {
+                var folder = devices.Add("a", 0x1234, 0x0101, "SER-A");
+                var device = BRIOKit.DeviceWithVendorId(0x1234, 0x0101).Single();
+                var job = System.Text.Encoding.ASCII.GetBytes("%!PS job");
+                var print = new BRUSBPrintService(device);
+                print.OpenInterface();
+                var pinned = System.Runtime.InteropServices.GCHandle.Alloc(job, System.Runtime.InteropServices.GCHandleType.Pinned);
+                Assert.Equal(0, print.write(pinned.AddrOfPinnedObject(), (uint)job.Length));
+                pinned.Free();
+                print.CloseInterface();
+                Assert.Equal(job, File.ReadAllBytes(Path.Combine(folder, "print.from-host")));
+                Assert.Throws<BRUSBIOException>(() => print.CloseInterface());
+
+                File.WriteAllBytes(Path.Combine(folder, "scan.from-device"), new byte[] { 1, 2, 3 });
+                var scan = new BRUSBScanService(device);
+                scan.OpenInterface();
+                var buffer = new byte[16];
+                pinned = System.Runtime.InteropServices.GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned);
+                uint size = (uint)buffer.Length;
+                Assert.Equal(0, scan.read(pinned.AddrOfPinnedObject(), ref size, 1, 10));
+                pinned.Free();
+                scan.CloseInterface();
+                Assert.Equal(new byte[] { 1, 2, 3 }, buffer.Take((int)size));
+            }
+        }
+
+        [Fact]
         public void NativeErrorCodesMapToExceptions()
         {
             using (var devices = new DeviceFolder())
