@@ -45,7 +45,7 @@ namespace Norvirex.Common.DeviceControl
     }
 
     /// <summary>
-    /// A MIB table column (or scalar) that BrOID reads.
+    /// A MIB table column of integers that BrOID reads.
     /// </summary>
     public abstract class MIBQueryObject
     {
@@ -57,6 +57,14 @@ namespace Norvirex.Common.DeviceControl
         internal string Oid { get; }
 
         internal List<object> Values;
+
+        /// <summary>
+        /// The column's values in row order; null before the device has answered.
+        /// </summary>
+        public List<int> GetValue()
+        {
+            return Values?.Select((v) => (int)(long)v).ToList();
+        }
     }
 
     public class OID_PCAppWorkflowInfo : MIBSetObject
@@ -76,28 +84,12 @@ namespace Norvirex.Common.DeviceControl
         public OID_PhoenixCapabilityType() : base(BrMibDefinition.PhoenixCapabilityType)
         {
         }
-
-        /// <summary>
-        /// The column's values in row order; null before the device has answered.
-        /// </summary>
-        public List<int> GetValue()
-        {
-            return Values?.Select((v) => (int)(long)v).ToList();
-        }
     }
 
     public class OID_PhoenixCapabilityStatus : MIBQueryObject
     {
         public OID_PhoenixCapabilityStatus() : base(BrMibDefinition.PhoenixCapabilityStatus)
         {
-        }
-
-        /// <summary>
-        /// The column's values in row order; null before the device has answered.
-        /// </summary>
-        public List<int> GetValue()
-        {
-            return Values?.Select((v) => (int)(long)v).ToList();
         }
     }
 }
