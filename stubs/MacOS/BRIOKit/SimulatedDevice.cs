@@ -77,7 +77,14 @@ namespace BRIOKitStandIn
             return Path.Combine(folder, name);
         }
 
-        internal bool WorkflowRequestPending => new FileInfo(PathOf("workflow.from-device")) is FileInfo file && file.Exists && file.Length > 0;
+        internal bool WorkflowRequestPending
+        {
+            get
+            {
+                var file = new FileInfo(PathOf("workflow.from-device"));
+                return file.Exists && file.Length > 0;
+            }
+        }
 
         internal void WriteServiceStatus(string status)
         {

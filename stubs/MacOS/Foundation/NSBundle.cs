@@ -9,6 +9,11 @@ namespace Foundation
     {
         public static NSBundle MainBundle { get; } = new NSBundle();
 
-        public string BundleIdentifier => NSDictionary.FromFile(Path.Combine(AppContext.BaseDirectory, "Info.plist"))?["CFBundleIdentifier"]?.ToString();
+        private readonly Lazy<string> bundleIdentifier = new Lazy<string>(() => NSDictionary.FromFile(Path.Combine(AppContext.BaseDirectory, "Info.plist"))?["CFBundleIdentifier"]?.ToString());
+
+        /// <summary>
+        /// Read from Info.plist once.
+        /// </summary>
+        public string BundleIdentifier => bundleIdentifier.Value;
     }
 }
