@@ -102,13 +102,13 @@ namespace Tests
                     var deviceA = new NetworkConnectionInformation { ID = "a-0011223344aa", IPAddress = "127.0.1.2", DisplayPCName = "desk" };
                     var deviceB = new NetworkConnectionInformation { ID = "b-0011223344bb", IPAddress = "127.0.1.3", DisplayPCName = "desk" };
                     Assert.Equal(CommandStatus.Success, Send(Command.DeviceServerRegister, deviceA).Status);
+                    Assert.Equal(CommandStatus.Success, Send(Command.ServerInfo, new NetworkServerInfo { PCName = "desk", Duration = 90 }).Status);
                     Assert.Equal(CommandStatus.Success, Send(Command.DeviceServerRegister, deviceB).Status);
                     Assert.Equal(CommandStatus.Success, Send(Command.DeviceServerUnregister, deviceB).Status);
-                    Assert.Equal(CommandStatus.Success, Send(Command.ServerInfo, new NetworkServerInfo { PCName = "desk", Duration = 90 }).Status);
 
                     Assert.Equal("a-0011223344aa", new ConnectionInfoManager().LoadConnectionInformation().Single().ID);
                     Assert.Matches("^USER=\"desk\";HOST=.*:54935;DURATION=60$", printerA.WorkflowInfo);
-                    Assert.NotNull(printerB.WorkflowInfo);
+                    Assert.Matches("^USER=\"desk\";HOST=.*:54935;DURATION=90$", printerB.WorkflowInfo);
                 }
                 finally
                 {

@@ -289,10 +289,11 @@ namespace WorkflowAppControlService
         /// <param name="e">Server Information</param>
         private void Plugin_ServerInfoChanged(object sender, WorkflowAppControlPluginForNamedPipe.ServerInfoChangedEventArgs e)
         {
-            // These values are only stored; _serverInfo was built in the constructor, so Duration
-            // sent to devices does not change here.
+            // PCName is only kept; the new Duration also goes into the template, so every later
+            // sending to the devices carries it.
             _pcName = e.Info.PCName;
             _duration = e.Info.Duration;
+            _serverInfo.Duration = _duration;
         }
 
         /// <summary>
