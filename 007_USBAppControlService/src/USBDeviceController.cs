@@ -214,101 +214,113 @@ namespace USBAppControlService
             // サーバリスト
             Dictionary<string, USBCommandServiceServer> serviceServers = new Dictionary<string, USBCommandServiceServer>();
 
-            // Any exception ends the loop silently, and the finally block then stops every server
-            // that was started.
+            // An exception in one pass is logged and the next pass runs; one that ends the loop
+            // is logged, and the finally block then stops every server that was started.
             try
             {
                 // 接続端末情報の初期値読み込み
-                _connections = connectionInfoManager.LoadConnectionInformation();
+                lock (_lockObj)
+                {
+                    _connections = connectionInfoManager.LoadConnectionInformation();
+                }
 
                 // The loop polls once per DeviceCheckTime instead of reacting to events; attach,
                 // detach and registration changes are seen within about one second.
                 while (_inProcessing)
                 {
-                    // 商策用情報リストの更新
-                    List<USBConnectionInformation> connections = null;
-                    lock (_lockObj)
+                    try
                     {
-                        // The loop works on a copy, so AddDevice and RemoveDevice can run while
-                        // the device manager is being queried.
-                        connections = new List<USBConnectionInformation>(_connections);
-                    }
-
-                    // サーバーの起動/終了制御
-                    foreach(USBConnectionInformation item in connections)
-                    {
-                        // Servers are keyed by item.ID. A registered device that is not attached,
-                        // or supports neither workflow function, gets no server and is checked
-                        // again on the next pass.
-                        if(!serviceServers.ContainsKey(item.ID))
+                        // 商策用情報リストの更新
+                        List<USBConnectionInformation> connections = null;
+                        lock (_lockObj)
                         {
-                            //　サーバーを起動
-                            if(usbDeviceManager.FindDevice(item.VendorID, item.ProductID, item.SerialNumber) && 
-                               (usbDeviceManager.IsWorkflowFunctionSupported(item.VendorID, item.ProductID, item.SerialNumber) ||
-                                usbDeviceManager.IsButtonWorkflowFunctionSupported(item.VendorID, item.ProductID, item.SerialNumber)))
+                            // The loop works on a copy, so AddDevice and RemoveDevice can run while
+                            // the device manager is being queried.
+                            connections = new List<USBConnectionInformation>(_connections);
+                        }
+
+                        // サーバーの起動/終了制御
+                        foreach(USBConnectionInformation item in connections)
+                        {
+                            // Servers are keyed by item.ID. A registered device that is not attached,
+                            // or supports neither workflow function, gets no server and is checked
+                            // again on the next pass.
+                            if(!serviceServers.ContainsKey(item.ID))
                             {
-                                // コマンドサービスサーバを起動する
-                                var plugin = new USBAppControlPlugin();
-                                // The callback polls the device for pending workflow requests for
-                                // this vendor, product and serial.
-                                var server = new USBCommandServiceServer(item.VendorID, item.ProductID, item.SerialNumber,
-                                                                (v,p,s)=>
-                                                                {
-                                                                    return usbDeviceManager.IsWorkflowFunctionRequested(v,p,s);
-                                                                });
-                                server.RegisterServicePlugin(Definition.DeviceServicePluginNumber, plugin);
-                                server.StartServer();
-                                serviceServers.Add(item.ID, server);
+                                //　サーバーを起動
+                                if(usbDeviceManager.FindDevice(item.VendorID, item.ProductID, item.SerialNumber) && 
+                                   (usbDeviceManager.IsWorkflowFunctionSupported(item.VendorID, item.ProductID, item.SerialNumber) ||
+                                    usbDeviceManager.IsButtonWorkflowFunctionSupported(item.VendorID, item.ProductID, item.SerialNumber)))
+                                {
+                                    // コマンドサービスサーバを起動する
+                                    var plugin = new USBAppControlPlugin();
+                                    // The callback polls the device for pending workflow requests for
+                                    // this vendor, product and serial.
+                                    var server = new USBCommandServiceServer(item.VendorID, item.ProductID, item.SerialNumber,
+                                                                    (v,p,s)=>
+                                                                    {
+                                                                        return usbDeviceManager.IsWorkflowFunctionRequested(v,p,s);
+                                                                    });
+                                    server.RegisterServicePlugin(Definition.DeviceServicePluginNumber, plugin);
+                                    server.StartServer();
+                                    serviceServers.Add(item.ID, server);
+                                }
+                            }
+                            else
+                            {
+                                //　サーバーを終了
+                                if(!usbDeviceManager.FindDevice(item.VendorID, item.ProductID, item.SerialNumber))
+                                {
+                                    // Detaching a device stops its server; reattaching it starts a new
+                                    // one on a later pass.
+                                    serviceServers[item.ID].StopServer();
+                                    serviceServers.Remove(item.ID);
+                                }
                             }
                         }
-                        else
+
+                        //　起動中のサーバーとの同期
+                        List<string> ids = new List<string>(serviceServers.Keys);
+                        foreach(string id in ids)
                         {
-                            //　サーバーを終了
-                            if(!usbDeviceManager.FindDevice(item.VendorID, item.ProductID, item.SerialNumber))
+                            // A server whose ID is no longer registered (case-insensitive match) is
+                            // stopped even when the device is still attached.
+                            if( connections.Where(e => string.Equals(e.ID, id, System.StringComparison.InvariantCultureIgnoreCase)).Count() == 0)
                             {
-                                // Detaching a device stops its server; reattaching it starts a new
-                                // one on a later pass.
-                                serviceServers[item.ID].StopServer();
-                                serviceServers.Remove(item.ID);
+                                //　サーバー終了
+                                serviceServers[id].StopServer();
+                                serviceServers.Remove(id);
                             }
                         }
                     }
-
-                    //　起動中のサーバーとの同期
-                    List<string> ids = new List<string>(serviceServers.Keys);
-                    foreach(string id in ids)
+                    catch (System.Exception ex)
                     {
-                        // A server whose ID is no longer registered (case-insensitive match) is
-                        // stopped even when the device is still attached.
-                        if( connections.Where(e => string.Equals(e.ID, id, System.StringComparison.InvariantCultureIgnoreCase)).Count() == 0)
-                        {
-                            //　サーバー終了
-                            serviceServers[id].StopServer();
-                            serviceServers.Remove(id);
-                        }
+                        logger.OutputLog(ex.ToString());
                     }
 
                     // The sleep is not interrupted when the controller is stopped.
                     Thread.Sleep(DeviceCheckTime);
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                logger.OutputLog(ex.ToString());
             }
             finally
             {
-                // Stopping is attempted for each server, but the first exception ends the loop,
-                // and servers after it are not stopped.
-                try
+                // Stopping is attempted for each server; an exception from one is logged and the
+                // servers after it are still stopped.
+                // 起動されているサーバーの終了
+                foreach (USBCommandServiceServer server in serviceServers.Values)
                 {
-                    // 起動されているサーバーの終了
-                    foreach (USBCommandServiceServer server in serviceServers.Values)
+                    try
                     {
                         server.StopServer();
                     }
-                }
-                catch (System.Exception)
-                {
+                    catch (System.Exception ex)
+                    {
+                        logger.OutputLog(ex.ToString());
+                    }
                 }
             }
         }

@@ -189,9 +189,8 @@ namespace USBAppControlService.Mac.Impl
 
                 lock (this)
                 {
-                    // The false argument skips atomic writing, so the file is overwritten in
-                    // place.
-                    array.WriteToFile(this.ConnectionInfoPlistPath, false);
+                    // Written atomically, so a failure part-way leaves the previous file in place.
+                    array.WriteToFile(this.ConnectionInfoPlistPath, true);
                 }
             }
             catch(Exception e)

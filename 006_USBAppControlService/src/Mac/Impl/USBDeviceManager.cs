@@ -25,9 +25,9 @@ namespace USBAppControlService.Mac.Impl
         {
             try
             {
-                // The lookup uses only vendor and product IDs; serial is ignored here, so any
-                // matching device answers.
-                using (Norvirex.IO.MacBrUSB brdev = Norvirex.IO.MacBrUSB.GetUSBDevice((UInt16)vendorID, (UInt16)productID, null, false, false))
+                // The lookup matches vendor and product IDs and the serial, so only that unit
+                // answers.
+                using (Norvirex.IO.MacBrUSB brdev = Norvirex.IO.MacBrUSB.GetUSBDevice((UInt16)vendorID, (UInt16)productID, serial, false, false))
                 {
                     if (brdev == null)
                     {
@@ -45,8 +45,7 @@ namespace USBAppControlService.Mac.Impl
 
         public bool FindDevice(int vendorID, int productID, string serial)
         {
-            // Unlike the other queries, this one passes the serial, so it matches one specific
-            // unit.
+            // Like the other queries, this one passes the serial, so it matches one specific unit.
             return Norvirex.IO.MacBrUSB.DeviceExists((UInt16)vendorID, (UInt16)productID, serial);
         }
 
@@ -56,12 +55,12 @@ namespace USBAppControlService.Mac.Impl
             Norvirex.IO.MacBrUSB.MacBrUSBDeviceWorkflowStatus workflowStatus;
             lock (lockobj)
             {
-                // A cache miss opens a device by vendor and product only and adds it to the cache,
-                // even if its serial differs from the one requested.
+                // A cache miss opens the device with the requested vendor, product and serial and
+                // adds it to the cache, so the next call finds it there.
                 findDevice = GetDevice(vendorID, productID, serial);
                 if (findDevice == null)
                 {
-                    findDevice = Norvirex.IO.MacBrUSB.GetUSBDevice((UInt16)vendorID, (UInt16)productID, null, false, false);
+                    findDevice = Norvirex.IO.MacBrUSB.GetUSBDevice((UInt16)vendorID, (UInt16)productID, serial, false, false);
                     if (findDevice != null)
                     {
                         deviceList.Add(findDevice);
@@ -74,13 +73,14 @@ namespace USBAppControlService.Mac.Impl
                 return false;
             }
             // Refresh runs outside the lock. A handle that fails to refresh is taken out of the
-            // cache so the next call opens the device again.
+            // cache and released, so the next call opens the device again.
             if (!findDevice.Refresh())
             {
                 lock (lockobj)
                 {
                     deviceList.Remove(findDevice);
                 }
+                findDevice.Dispose();
                 return false;
             }
             findDevice.GetDeviceWorkflowStatus(out workflowStatus);
@@ -97,9 +97,8 @@ namespace USBAppControlService.Mac.Impl
 
         private Norvirex.IO.MacBrUSB GetDevice(int vendorID, int productID, string serial)
         {
-            // Throws if a cached device has a null SerialNumber; a null serial argument matches no
-            // device.
-            return deviceList.FirstOrDefault((device) => device.VendorId == vendorID && device.ProductId == productID && device.SerialNumber.Equals(serial));
+            // A cached device without a SerialNumber matches a null serial argument.
+            return deviceList.FirstOrDefault((device) => device.VendorId == vendorID && device.ProductId == productID && string.Equals(device.SerialNumber, serial));
 
         }
 
@@ -107,7 +106,7 @@ namespace USBAppControlService.Mac.Impl
         {
             // The handle is disposed after each call, unlike the cached handles used for workflow
             // requests.
-            using(Norvirex.IO.MacBrUSB brdev = Norvirex.IO.MacBrUSB.GetUSBDevice((UInt16)vendorID, (UInt16)productID, null, false, false))
+            using(Norvirex.IO.MacBrUSB brdev = Norvirex.IO.MacBrUSB.GetUSBDevice((UInt16)vendorID, (UInt16)productID, serial, false, false))
             {
                 if (brdev == null)
                 {
