@@ -197,9 +197,12 @@ namespace WorkflowAppControlService
         {
             try
             {
-                // Replaces the list without taking the lock, so a device added before this load
-                // finishes can be lost from memory.
-                _connections = connectionInfoManager.LoadConnectionInformation();
+                // Replaces the list under the lock; a device added before this load is already
+                // in the saved list, so it is loaded with the rest.
+                lock (_lockObj)
+                {
+                    _connections = connectionInfoManager.LoadConnectionInformation();
+                }
                 while (_inProcessing)
                 {
                     List<NetworkConnectionInformation> resourceLists = null;

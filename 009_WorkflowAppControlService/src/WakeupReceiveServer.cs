@@ -79,7 +79,7 @@ namespace WorkflowAppControlService
         public WakeupReceiveServer()
         {
             // Binds the port at construction, so building a second instance while one exists
-            // throws.
+            // throws; StartServer binds it again after a StopServer.
             _listener = new UdpClient(PORT);
             logger = AppControl.DIContainer.GetInstance<ILogger>();
         }
@@ -91,6 +91,7 @@ namespace WorkflowAppControlService
         {
             if (_thread == null)
             {
+                _listener ??= new UdpClient(PORT);
                 _threadStarted = true;
                 _thread = new Thread(new ParameterizedThreadStart(ListenClient));
                 _thread.Start();
@@ -115,6 +116,7 @@ namespace WorkflowAppControlService
                 }
                 finally
                 {
+                    _listener = null;
                     _thread = null;
                     logger.OutputLog("Stop Broadcast Receiver Server", nameof(StopServer));
                 }

@@ -30,7 +30,7 @@ namespace WorkflowAppControlService.Mac.Impl
                 return;
             }
 
-            var manualResetEvent = new ManualResetEvent(false);
+            using var manualResetEvent = new ManualResetEvent(false);
             System.EventHandler<AppInfo> appNotificationReceived = (sender, appInfo) =>
             {
                 if (appInfo.BundleID.Equals(pushScanAppInfoStore.AppInfo.BundleID))

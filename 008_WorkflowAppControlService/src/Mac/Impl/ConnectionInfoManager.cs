@@ -161,9 +161,8 @@ namespace WorkflowAppControlService.Mac.Impl
 
             lock (this)
             {
-                // Writing non-atomically means a failure part-way can leave a truncated file,
-                // which then loads as an empty list.
-                mutableDictArray.WriteToFile(this.ConnectionInfoPlistPath, false);
+                // Written atomically, so a failure part-way leaves the previous file in place.
+                mutableDictArray.WriteToFile(this.ConnectionInfoPlistPath, true);
             }
 		}
 	}

@@ -70,7 +70,7 @@ namespace WorkflowAppControlService.Mac.Notification
         {
             var appPathDict = (NSDictionary)new NSMutableDictionary();
             appPathDict[appInfo.BundleID] = new NSString(appInfo.PushScanPlistPath);
-            appPathDict.WriteToFile(pushScanAppPlistPath, false);
+            appPathDict.WriteToFile(pushScanAppPlistPath, true);
         }
 
         protected virtual void Dispose(bool disposing)
