@@ -17,7 +17,8 @@ namespace Norvirex.Imaging
         protected abstract IBrFont CreateFaxTextFont();
         protected override IBrImage CreateSimpleBinarizedFaxImage(IBrImage faxBaseImage, int bwThreshold)
         {
-            using (var cgimage = GetCGImage(faxBaseImage))
+            // The CGImage belongs to faxBaseImage, so it is read here and not disposed.
+            var cgimage = GetCGImage(faxBaseImage);
             {
                 int width = (int)cgimage.Width;
                 int height = (int)cgimage.Height;

@@ -158,7 +158,7 @@ namespace Norvirex.Imaging
                 // Planar input: all R values, then all G, then all B, each plane one third of the
                 // data; they are interleaved into ARGB.
                 case BrPixels.BrColorFormat.R8_G8_B8:
-                    if (pixels.PixelsData.Length % 24 != 0) { throw new System.BadImageFormatException("Bad Format"); }
+                    if (pixels.PixelsData.Length % 3 != 0) { throw new System.BadImageFormatException("Bad Format"); }
                     boundsInfo = CGBitmapFlags.First | CGBitmapFlags.ByteOrder32Big;
 
                     int width = pixels.PixelsData.Length / 3;
@@ -183,9 +183,9 @@ namespace Norvirex.Imaging
             if (checkBorder)
             {
                 var dataLength = pixels.PixelsData.Length;
-                // Data length must be a multiple of 24 bytes; the length grows by 4/3, e.g. 24
-                // bytes (8 pixels) become 32.
-                if (dataLength % 24 != 0) { throw new System.BadImageFormatException("Bad Format"); }
+                // Data length must be whole 3-byte pixels; the length grows by 4/3, e.g. 30 bytes
+                // (10 pixels) become 40.
+                if (dataLength % 3 != 0) { throw new System.BadImageFormatException("Bad Format"); }
                 var newLength = dataLength * 4 / 3;
                 var newPixelsData = new byte[newLength];
                 var position = 0;

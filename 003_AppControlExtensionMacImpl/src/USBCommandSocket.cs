@@ -34,9 +34,8 @@ namespace AppControl.Extension.Mac.Impl
 
         public bool Connect(int venderID, int productID, string serial)
         {
-            // The serial argument is not passed to the lookup, so the first device matching vendor
-            // and product ID is used.
-            using (var dev = Norvirex.IO.MacBrUSB.GetUSBDevice((ushort)venderID, (ushort)productID, null, true, true))
+            // The lookup matches vendor and product ID and the serial, so only that unit is used.
+            using (var dev = Norvirex.IO.MacBrUSB.GetUSBDevice((ushort)venderID, (ushort)productID, serial, true, true))
             {
                 // An existing connection is kept, so a second Connect does not open a new one; the
                 // device handle is disposed either way.

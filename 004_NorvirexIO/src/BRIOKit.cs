@@ -24,6 +24,7 @@ namespace Norvirex.IO
         private static extern nint objc_msgSend(nint receiver, nint selector, nint vendors, bool needsPipes, bool shouldDeviceOpen);
 
         [DllImport("libBRIOKit.dylib")]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool objc_msgSend(nint receiver, nint selector, ushort vendorId, ushort productId, nint serialNumber);
 
         [DllImport("libBRIOKit.dylib")]

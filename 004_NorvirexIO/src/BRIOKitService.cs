@@ -22,6 +22,7 @@ namespace Norvirex.IO
         /// signature distinct from the int overload.
         /// </summary>
         [DllImport("libBRIOKit.dylib")]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool objc_msgSend(IntPtr receiver, NativeHandle selector, NativeHandle device);
 
         /// <summary>
@@ -35,12 +36,14 @@ namespace Norvirex.IO
         /// 32-bit native value.
         /// </summary>
         [DllImport("libBRIOKit.dylib")]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool objc_msgSend(IntPtr receiver, IntPtr selector, IntPtr arg, ref BRIOKitDeviceWorkflowStatus status);
         
         /// <summary>
         /// status is passed by value here because it is sent to the device, not read back.
         /// </summary>
         [DllImport("libBRIOKit.dylib")]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool objc_msgSend(IntPtr receiver, IntPtr selector, IntPtr arg, BRIOKitWorkflowServiceStatus status);
 
         [DllImport("libBRIOKit.dylib", EntryPoint = "objc_getClass")]

@@ -38,10 +38,9 @@ namespace Norvirex.IO
         const string class_name = "BRUSBPrintService";
 
         /// <summary>
-        /// Static, so every instance shares one native object; constructing a second service
-        /// replaces the object used by all earlier instances.
+        /// Each instance keeps its own native object, bound to its own device.
         /// </summary>
-        static IntPtr usb_object;
+        IntPtr usb_object;
 
         /// <summary>
         /// Inits a BRUSBPrintService instance.
@@ -49,13 +48,10 @@ namespace Norvirex.IO
         /// <param name="device">The device.</param>
         public BRUSBPrintService(BRUSBDevice device)
         {
-            // Allocation and init are two separate sends; init may return a different object, so
-            // its result is what gets stored.
+            // Allocation and initWithDevice: are two separate sends; the initializer may return a
+            // different object, so its result is what gets stored.
             usb_object = objc_msgSend(objc_getClass(class_name), Selector.GetHandle("alloc"));
-            usb_object = objc_msgSend(usb_object, Selector.GetHandle("init"));
-            // The return value of initWithDevice: is discarded; usb_object keeps the pointer that
-            // init returned.
-            constructor(device);
+            usb_object = constructor(device);
         }
 
         /// <summary>

@@ -37,10 +37,9 @@ namespace Norvirex.IO
         const string class_name = "BRUSBScanService";
 
         /// <summary>
-        /// Static, so every instance shares one native object; creating another scan service
-        /// redirects all existing instances to the new object.
+        /// Each instance keeps its own native object, bound to its own device.
         /// </summary>
-        static IntPtr usb_object;
+        IntPtr usb_object;
 
         /// <summary>
         /// Inits a BRUSBScanService instance.
@@ -48,13 +47,10 @@ namespace Norvirex.IO
         /// <param name="device">The device.</param>
         public BRUSBScanService(BRUSBDevice device)
         {
-            // Allocation and init are two separate sends; init may return a different object, so
-            // its result is the one kept.
+            // Allocation and initWithDevice: are two separate sends; the initializer may return a
+            // different object, so its result is the one kept.
             usb_object = objc_msgSend(objc_getClass(class_name), Selector.GetHandle("alloc"));
-            usb_object = objc_msgSend(usb_object, Selector.GetHandle("init"));
-            // The return value of initWithDevice: is not stored; later calls go to the object init
-            // returned.
-            constructor(device);
+            usb_object = constructor(device);
         }
 
         /// <summary>

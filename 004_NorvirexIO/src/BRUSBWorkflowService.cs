@@ -37,10 +37,9 @@ namespace Norvirex.IO
         const string class_name = "BRUSBWorkflowService";
 
         /// <summary>
-        /// Static, so every instance shares one native object; a newer workflow service replaces
-        /// the object used by older ones.
+        /// Each instance keeps its own native object, bound to its own device.
         /// </summary>
-        static IntPtr usb_object;
+        IntPtr usb_object;
 
         /// <summary>
         /// Inits a BRUSBWorkflowService instance.
@@ -48,11 +47,9 @@ namespace Norvirex.IO
         /// <param name="device">The device.</param>
         public BRUSBWorkflowService(BRUSBDevice device)
         {
-            // alloc and init are nested into one expression; the pointer init returns is the one
-            // kept.
-            usb_object = objc_msgSend(objc_msgSend(objc_getClass(class_name), Selector.GetHandle("alloc")), Selector.GetHandle("init"));
-            // The result of initWithDevice: is discarded; usb_object is not reassigned from it.
-            constructor(device);
+            // The pointer initWithDevice: returns is the one kept.
+            usb_object = objc_msgSend(objc_getClass(class_name), Selector.GetHandle("alloc"));
+            usb_object = constructor(device);
         }
 
         /// <summary>

@@ -43,9 +43,8 @@ namespace Norvirex.IO
             UInt16 productId = Convert.ToUInt16(GetPropertyValues(nsDevice, "productId").ToString(), NumberFormatInfo.InvariantInfo);
             // locationId is parsed as UInt32, so a negative value or one above 4294967295 throws.
             UInt32 locationId = Convert.ToUInt32(GetPropertyValues(nsDevice, "locationId").ToString(), NumberFormatInfo.InvariantInfo);
-            // A missing serial number throws when ToString is called on null rather than giving an
-            // empty string.
-            string serialNumber = GetPropertyValues(nsDevice, "serialNumber").ToString();
+            // A missing serial number gives a null SerialNumber.
+            string serialNumber = GetPropertyValues(nsDevice, "serialNumber")?.ToString();
             string productName = GetPropertyValues(nsDevice, "productName").ToString();
             string vendorName = GetPropertyValues(nsDevice, "vendorName").ToString();
 

@@ -131,7 +131,7 @@ namespace AppControl.Mac.Pipe
 
         public void Write(byte[] buffer, int offset, int count)
         {
-            PostNotification(new Message() { ID = MessageID, Type = Message.MessageType.Message, Data = buffer });
+            PostNotification(new Message() { ID = MessageID, Type = Message.MessageType.Message, Data = buffer.AsSpan(offset, count).ToArray() });
         }
 
         protected void PostNotification(Message message)

@@ -46,11 +46,16 @@ namespace AppControl.Mac.Pipe
             }
             lock (manualResetEvent)
             {
-                manualResetEvent.Reset();
+                // A connection accepted since the check above keeps its signal.
+                if (!IsConnected)
+                {
+                    manualResetEvent.Reset();
+                }
             }
             return Task.Run(() =>
             {
-                manualResetEvent.WaitOne();
+                WaitHandle.WaitAny(new[] { manualResetEvent, cancellationToken.WaitHandle });
+                cancellationToken.ThrowIfCancellationRequested();
             }, cancellationToken);
         }
     }

@@ -93,7 +93,7 @@ namespace AppControl.Mac.InterService.Impl
                 {
                     DebugLog($"Server WaitForConnection before");
                     tcpListener.Start();
-                    acceptedTcpClient = await tcpListener.AcceptTcpClientAsync();
+                    acceptedTcpClient = await tcpListener.AcceptTcpClientAsync(cancellationToken);
                     // One connection per adaptor: a later client is refused (and retries) rather
                     // than left in the backlog of a listener that will not accept it.
                     tcpListener.Stop();
