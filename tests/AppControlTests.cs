@@ -1,8 +1,11 @@
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using AppControl;
 using AppControl.InterService;
 using AppControl.InterService.Interface;
 using AppControl.Mac.InterService.Impl;
+using AppControl.Mac.Pipe;
 using AppControl.Service;
 using WorkflowCommand.Message;
 using Xunit;
@@ -49,6 +52,13 @@ namespace Tests
             var result = RequestDetail(Category);
             Assert.Equal(CommandStatus.Success, result.Status);
             Assert.Equal("detail of wf-1", result.Result.Name);
+
+            using (var adaptor = new NamedPipeServerStreamAdaptor2(TestSetUp.TestPipeName))
+            {
+                var wait = adaptor.WaitForConnection(new CancellationTokenSource(200).Token);
+                Assert.Same(wait, Task.WhenAny(wait, Task.Delay(5000)).Result);
+                Assert.False(adaptor.IsConnected);
+            }
         }
 
         [Fact]
@@ -70,6 +80,22 @@ namespace Tests
             var result = RequestDetail(Category);
             Assert.Equal(CommandStatus.Success, result.Status);
             Assert.Equal("detail of wf-1", result.Result.Name);
+
+            using (var server = new ServerPipe("SlicePipe"))
+            using (var client = new ClientPipe("SlicePipe"))
+            {
+                var cancelled = server.WaitForConnectionAsync(new CancellationTokenSource(200).Token);
+                Assert.Same(cancelled, Task.WhenAny(cancelled, Task.Delay(5000)).Result);
+                Assert.True(cancelled.IsCanceled);
+
+                var connected = server.WaitForConnectionAsync(CancellationToken.None);
+                client.Connect(5000);
+                Assert.True(connected.Wait(5000));
+                client.Write(new byte[] { 1, 2, 3, 4 }, 1, 2);
+                var buffer = new byte[4];
+                Assert.Equal(2, server.Read(buffer, 0, 4));
+                Assert.Equal(new byte[] { 2, 3 }, buffer[..2]);
+            }
         }
 
         [Fact]

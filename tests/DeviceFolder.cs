@@ -23,7 +23,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(folder, "device.plist"), $@"<?xml version=""1.0"" encoding=""UTF-8""?>
 <plist version=""1.0""><dict>
 <key>vendorId</key><integer>{vendorId}</integer><key>productId</key><integer>{productId}</integer>
-<key>locationId</key><integer>336592896</integer><key>serialNumber</key><string>{serial}</string>
+<key>locationId</key><integer>336592896</integer>{(serial == null ? "" : $"<key>serialNumber</key><string>{serial}</string>")}
 <key>productName</key><string>Model {name}</string><key>vendorName</key><string>Vendor</string>
 <key>hasPrinter</key><true/><key>hasScanner</key><false/><key>hasWorkflow</key><{(workflow ? "true" : "false")}/>
 <key>hasHttpOverUSB</key><false/><key>buttonRegistration</key><integer>2</integer>{extra}

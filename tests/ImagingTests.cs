@@ -48,14 +48,18 @@ namespace Tests
                 Assert.Equal(f.Expected, gray[7]);
             }
             Assert.Equal(0, Gray(Factory.CreateImageObject(new BrPixels(BrPixels.BrColorFormat.BW1, new byte[] { 0b10000000 }, 8, 1, 1)))[0]);
+            // 10 x 10 pixels: a pixel count that is not a multiple of 8.
+            Assert.All(Gray(Solid(10, 10, 200, 50, 10)), (g) => Assert.Equal(90, g));
+            var planar = Enumerable.Repeat((byte)200, 100).Concat(Enumerable.Repeat((byte)50, 100)).Concat(Enumerable.Repeat((byte)10, 100)).ToArray();
+            Assert.All(Gray(Factory.CreateImageObject(new BrPixels(BrPixels.BrColorFormat.R8_G8_B8, planar, 10, 10, 10))), (g) => Assert.Equal(90, g));
         }
 
         [Fact]
         public void BadLengthAndUnknownFormatAreRefused()
         {
-            var bad = Assert.Throws<BadImageFormatException>(() => Factory.CreateImageObject(new BrPixels(BrPixels.BrColorFormat.RGB888, new byte[21], 7, 1, 21)));
+            var bad = Assert.Throws<BadImageFormatException>(() => Factory.CreateImageObject(new BrPixels(BrPixels.BrColorFormat.RGB888, new byte[20], 7, 1, 20)));
             Assert.Equal("Bad Format", bad.Message);
-            Assert.Throws<BadImageFormatException>(() => Factory.CreateImageObject(new BrPixels(BrPixels.BrColorFormat.R8_G8_B8, new byte[12], 4, 1, 4)));
+            Assert.Throws<BadImageFormatException>(() => Factory.CreateImageObject(new BrPixels(BrPixels.BrColorFormat.R8_G8_B8, new byte[11], 4, 1, 4)));
             var unknown = Assert.Throws<BadImageFormatException>(() => Factory.CreateImageObject(new BrPixels((BrPixels.BrColorFormat)99, new byte[24], 8, 1, 24)));
             Assert.Equal("Unknown Format", unknown.Message);
             Assert.Throws<ArgumentException>(() => Factory.CreateImageObject("not an image"));

@@ -99,6 +99,7 @@ namespace Tests
             using (var devices = new DeviceFolder())
             {
                 var folder = devices.Add("a", 0x1234, 0x0101, "SER-A");
+                var folderB = devices.Add("b", 0x1234, 0x0101, "SER-B");
                 var fromHost = Path.Combine(folder, "workflow.from-host");
                 var content = CommonCommand.ConvertStringToByteArray("{\"id\":\"wf-4\"}", CodePage.UTF8);
                 var request = new byte[] { Definition.DeviceServicePluginNumber, 3, 0xfd, 0xe9, 0, 0, 0, (byte)content.Length }.Concat(content).ToArray();
@@ -106,10 +107,16 @@ namespace Tests
                 agentPipe.RegisterServicePlugin(Definition.DeviceServicePluginNumber, new AppControlTests.DetailPlugin());
                 agentPipe.StartServer();
                 new USBConnectionInfoManager().AddConnectionInformation(DeviceA);
+                // A second unit of the same model, told apart only by its serial.
+                new USBConnectionInfoManager().AddConnectionInformation(new USBConnectionInformation { ID = "dev-b", VendorID = 0x1234, ProductID = 0x0101, SerialNumber = "SER-B" });
                 var controller = new USBDeviceController();
                 controller.StartContoller();
                 try
                 {
+                    File.WriteAllBytes(Path.Combine(folderB, "workflow.from-device"), request);
+                    TestSetUp.WaitFor(() => File.Exists(Path.Combine(folderB, "workflow.from-host")));
+                    Assert.Contains("detail of wf-4", CommonCommand.ConvertByteArrayToString(File.ReadAllBytes(Path.Combine(folderB, "workflow.from-host")), CodePage.UTF8));
+                    Assert.Equal("Working", File.ReadAllText(Path.Combine(folderB, "workflow.status")));
                     File.WriteAllBytes(Path.Combine(folder, "workflow.from-device"), request);
                     TestSetUp.WaitFor(() => File.Exists(fromHost));
                     Assert.Contains("detail of wf-4", CommonCommand.ConvertByteArrayToString(File.ReadAllBytes(fromHost), CodePage.UTF8));

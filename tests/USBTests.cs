@@ -46,8 +46,9 @@ namespace Tests
             {
                 devices.Add("a", 0x1234, 0x0101, "SER-A", true, ExtraInfo);
                 devices.Add("b", 0x5678, 0x0202, "SER-B", false);
+                devices.Add("c", 0x5678, 0x0303, null);
 
-                Assert.Equal(new[] { "SER-A", "SER-B" }, BRIOKit.EnumerateDevices().Select((d) => d.SerialNumber));
+                Assert.Equal(new[] { "SER-A", "SER-B", null }, BRIOKit.EnumerateDevices().Select((d) => d.SerialNumber));
                 var a = BRIOKit.EnumerateDevicesWithVendors(new[] { new NSNumber(0x1234) }).Single();
                 Assert.Equal("Model a", a.ProductName);
                 Assert.Equal(336592896u, a.LocationId);
@@ -73,9 +74,13 @@ namespace Tests
             using (var devices = new DeviceFolder())
             {
                 var folder = devices.Add("a", 0x1234, 0x0101, "SER-A");
-                var device = BRIOKit.DeviceWithVendorId(0x1234, 0x0101).Single();
+                devices.Add("b", 0x1234, 0x0101, "SER-B");
+                var found = BRIOKit.DeviceWithVendorId(0x1234, 0x0101);
+                var device = found[0];
                 var job = System.Text.Encoding.ASCII.GetBytes("%!PS job");
                 var print = new BRUSBPrintService(device);
+                // A service for the other unit of the same model leaves this one on its device.
+                new BRUSBPrintService(found[1]);
                 print.OpenInterface();
                 var pinned = System.Runtime.InteropServices.GCHandle.Alloc(job, System.Runtime.InteropServices.GCHandleType.Pinned);
                 Assert.Equal(0, print.write(pinned.AddrOfPinnedObject(), (uint)job.Length));
@@ -86,6 +91,7 @@ namespace Tests
 
                 File.WriteAllBytes(Path.Combine(folder, "scan.from-device"), new byte[] { 1, 2, 3 });
                 var scan = new BRUSBScanService(device);
+                new BRUSBScanService(found[1]);
                 scan.OpenInterface();
                 var buffer = new byte[16];
                 pinned = System.Runtime.InteropServices.GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned);
@@ -94,6 +100,11 @@ namespace Tests
                 pinned.Free();
                 scan.CloseInterface();
                 Assert.Equal(new byte[] { 1, 2, 3 }, buffer.Take((int)size));
+
+                var workflow = MacBrUSB.CreateWorkflowConnection(MacBrUSB.GetUSBDevice(0x1234, 0x0101, "SER-A", true, true));
+                MacBrUSB.CreateWorkflowConnection(MacBrUSB.GetUSBDevice(0x1234, 0x0101, "SER-B", true, true));
+                workflow.Write(job, 0, job.Length);
+                Assert.Equal(job, File.ReadAllBytes(Path.Combine(folder, "workflow.from-host")));
             }
         }
 
