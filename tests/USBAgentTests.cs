@@ -101,6 +101,7 @@ namespace Tests
                 var folder = devices.Add("a", 0x1234, 0x0101, "SER-A");
                 var folderB = devices.Add("b", 0x1234, 0x0101, "SER-B");
                 var fromHost = Path.Combine(folder, "workflow.from-host");
+                var fromHostB = Path.Combine(folderB, "workflow.from-host");
                 var content = CommonCommand.ConvertStringToByteArray("{\"id\":\"wf-4\"}", CodePage.UTF8);
                 var request = new byte[] { Definition.DeviceServicePluginNumber, 3, 0xfd, 0xe9, 0, 0, 0, (byte)content.Length }.Concat(content).ToArray();
                 var agentPipe = new AppControlNamedPipeServer(Definition.AppControlPipeName);
@@ -114,8 +115,8 @@ namespace Tests
                 try
                 {
                     File.WriteAllBytes(Path.Combine(folderB, "workflow.from-device"), request);
-                    TestSetUp.WaitFor(() => File.Exists(Path.Combine(folderB, "workflow.from-host")));
-                    Assert.Contains("detail of wf-4", CommonCommand.ConvertByteArrayToString(File.ReadAllBytes(Path.Combine(folderB, "workflow.from-host")), CodePage.UTF8));
+                    TestSetUp.WaitFor(() => File.Exists(fromHostB));
+                    Assert.Contains("detail of wf-4", CommonCommand.ConvertByteArrayToString(File.ReadAllBytes(fromHostB), CodePage.UTF8));
                     Assert.Equal("Working", File.ReadAllText(Path.Combine(folderB, "workflow.status")));
                     File.WriteAllBytes(Path.Combine(folder, "workflow.from-device"), request);
                     TestSetUp.WaitFor(() => File.Exists(fromHost));
